@@ -96,6 +96,7 @@ namespace PersonalProgression
 
             _harmony = new Harmony(Guid);
             _harmony.PatchAll(typeof(Plugin).Assembly);
+            CommandManager.Instance.AddConsoleCommand(new AdminCommand());
             Log.LogInfo("Loaded");
         }
 
