@@ -65,7 +65,8 @@ public class ZSocket
     public void Send(ZPackage pkg)
     {
         var data = pkg.GetArray();
-        lock (m_stream) { m_stream.Write(BitConverter.GetBytes(data.Length)); m_stream.Write(data); }
+        try { lock (m_stream) { m_stream.Write(BitConverter.GetBytes(data.Length)); m_stream.Write(data); } }
+        catch (Exception) { /* the other side has gone; its reader drops the peer */ }
     }
 
     /// <summary>The next package, or null when the other side has gone.</summary>
