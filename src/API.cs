@@ -82,7 +82,7 @@ namespace PersonalProgression
         private static readonly System.Reflection.FieldInfo AdminListF =
             AccessTools.Field(typeof(ZNet), "m_adminList");
 
-        internal static void l(object member, string name)
+        internal static void WarnIfMissing(object member, string name)
         {
             // One warning per member that was not found. Nothing is thrown.
             if (member == null) Plugin.Log.LogWarning("Could not find " + name + "; a game update may have renamed it.");
@@ -90,12 +90,12 @@ namespace PersonalProgression
 
         internal static void SelfCheck()
         {
-            l(UniquesF, "Player.m_uniques");
-            l(GuardianPowerF, "Player.m_guardianPower");
-            l(SetGuardianPowerM, "Player.SetGuardianPower");
-            l(ItemStandPowerF, "ItemStand.m_guardianPower");
-            l(NviewF, "Character.m_nview");
-            l(DefeatKeyF, "Character.m_defeatSetGlobalKey");
+            WarnIfMissing(UniquesF, "Player.m_uniques");
+            WarnIfMissing(GuardianPowerF, "Player.m_guardianPower");
+            WarnIfMissing(SetGuardianPowerM, "Player.SetGuardianPower");
+            WarnIfMissing(ItemStandPowerF, "ItemStand.m_guardianPower");
+            WarnIfMissing(NviewF, "Character.m_nview");
+            WarnIfMissing(DefeatKeyF, "Character.m_defeatSetGlobalKey");
         }
 
         /// <summary>
