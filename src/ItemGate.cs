@@ -372,8 +372,7 @@ namespace PersonalProgression
                     .Select(q => q.m_resItem.gameObject.name + " x" + q.m_amount).ToArray();
                 parts.Add(string.Join(", ", res));
             }
-            var recipe = parts.Count == 0 ? "no recipe" : string.Join(" / ", parts.ToArray());
-            return recipe;
+            return parts.Count == 0 ? "no recipe" : string.Join(" / ", parts.ToArray());
         }
 
         /// <summary>

@@ -123,7 +123,7 @@ namespace PersonalProgression
         }
 
         private static void ServerTick()
-{
+        {
             if (!_playerEventsChecked && ZoneSystem.instance != null)
             {
                 _playerEventsChecked = true;
